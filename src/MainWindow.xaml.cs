@@ -119,7 +119,6 @@ namespace MM433固件升级软件
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
-                throw;
             }
         }
 
