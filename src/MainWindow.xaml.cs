@@ -132,9 +132,10 @@ namespace MM433固件升级软件
         int checkSerial(string serial)
         {
             int count = 0;
+            SerialPort serialPort = null;
             try
             {
-                SerialPort serialPort = new SerialPort(serial);
+                serialPort = new SerialPort(serial);
                 serialPort.WriteTimeout = 50;
                 serialPort.ReadTimeout = 50;
                 serialPort.BaudRate = 115200;      //设置波特率
@@ -167,6 +168,10 @@ namespace MM433固件升级软件
             }
             catch (Exception)
             {
+                if (serialPort != null && serialPort.IsOpen)
+                {
+                    serialPort.Close();
+                }
             }
             return count;
         }
