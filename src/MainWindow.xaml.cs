@@ -368,6 +368,8 @@ namespace MM433固件升级软件
                     catch (Exception)
                     {
                         resetWindow(fs, serial, "error4", "1", true);
+                        timerPublic.Start();
+                        return;
                     }
                     versionCharge.Text = "V-.-.-";
                     versionMCU.Text = "V-.-.-";
