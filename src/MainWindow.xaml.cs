@@ -407,6 +407,8 @@ namespace MM433固件升级软件
                                 catch (Exception)
                                 {
                                     resetWindow(fs, serial, "error4", "2", true);
+                                    timerPublic.Start();
+                                    return;
                                 }
                             }
                             SerialWatchTimer.Start();
