@@ -157,6 +157,7 @@ namespace MM433固件升级软件
                         versionMCU.Text = "V" + temp / 100 + "." + (temp % 100) / 10 + "." + (temp % 100) % 10;
                     }
                     useSerial = serial;
+                    SerialReadTimer.Tick -= (SerialReadTimer_Tick);
                     SerialReadTimer.Tick += (SerialReadTimer_Tick);
                     count = 1;
                 }
