@@ -223,6 +223,10 @@ namespace MM433固件升级软件
             {
                 setUpdateStatusContext("deviceDisconnected", Colors.Black);
                 status_lock = 0;
+                if (useSerial != "/")
+                {
+                    serialList_Length = 0;
+                }
                 useSerial = "/";
                 progressMcu.Value = 0;
                 updatepercentage.Content = " ";
