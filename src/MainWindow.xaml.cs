@@ -616,7 +616,7 @@ namespace MM433固件升级软件
         #endregion
         public int FiletoBinary(byte[] bytmp, string path)
         {
-            FileStream fs = (FileStream)Assembly.GetExecutingAssembly().GetManifestResourceStream(mcuFirmwarePath);
+            Stream fs = Assembly.GetExecutingAssembly().GetManifestResourceStream(mcuFirmwarePath);
             BinaryReader binReader = new BinaryReader(fs);
             int file_len = (int)fs.Length;
             binReader.Read(bytmp, 0, file_len);
