@@ -355,8 +355,8 @@ namespace MM433固件升级软件
                     progressMcu.Maximum = buf_len / send_file_count;
                     progressMcu.Maximum += 1;
                     progressMcu.Value = 0;
-                    progressMcu.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#32CD32"));
-                    updatepercentage.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#32CD32"));
+                    progressMcu.Foreground = new SolidColorBrush(Colors.LimeGreen);
+                    updatepercentage.Foreground = new SolidColorBrush(Colors.LimeGreen);
                     n = 2;
                     bytestosend[0] = 0xA5;
                     bytestosend[2] = 0x30;
