@@ -320,7 +320,6 @@ namespace MM433固件升级软件
 
             //单片机固件升级开始
             byte[] buf = new byte[102400000];
-            byte[] appbuf = new byte[102400000];
             byte[] bytestosend = new byte[3000];
 
             int buf_len;
