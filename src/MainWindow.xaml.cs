@@ -362,8 +362,7 @@ namespace MM433固件升级软件
                     bytestosend[3] = (byte)(n & 0xFF);
                     bytestosend[4] = (byte)((offset & 0xFF00) >> 8);
                     bytestosend[5] = (byte)(offset & 0xFF);
-                    ushort length = (ushort)(n + 2);
-                    checksum = ChecksumFunc(bytestosend, 2, length);
+                    checksum = ChecksumFunc(bytestosend, 2, n + 2);
                     bytestosend[1] = (byte)(checksum & 0xFF);
                     try
                     {
@@ -471,8 +470,7 @@ namespace MM433固件升级软件
                         bytestosend[5] = (byte)(offset & 0xFF);
                         bytestosend[6] = (byte)((progress & 0xFF00) >> 8);
                         bytestosend[7] = (byte)(progress & 0xFF);
-                        length = (ushort)(n + 2);
-                        checksum = ChecksumFunc(bytestosend, 2, length);
+                        checksum = ChecksumFunc(bytestosend, 2, n + 2);
                         bytestosend[1] = (byte)(checksum & 0xFF);
                         try
                         {
