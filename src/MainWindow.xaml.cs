@@ -247,7 +247,6 @@ namespace MM433固件升级软件
             catch (Exception)
             {
             }
-            ;
             updateStatus.Text = Getsource(noticekey) + tag;
             updateStatus_id = noticekey;
         }
@@ -513,7 +512,6 @@ namespace MM433固件升级软件
                                 SerialWatchTimer.Start();
                                 trycount++;
                             }
-                            ;
                             Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate { }));
                             if (trycount >= 10)
                             {
