@@ -377,7 +377,7 @@ namespace MM433固件升级软件
                     versionMCU.Text = "V-.-.-";
                     serial_send_flag = 0;
                     SerialWatchTimer.Start();
-                    int trycount = 0;
+                    trycount = 0;
                     bool mcuResponded = false;
                     setUpdateStatusContext("notice6", Colors.LimeGreen);
                     while (true)
