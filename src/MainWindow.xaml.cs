@@ -129,13 +129,13 @@ namespace MM433固件升级软件
             serial_send_flag = 3;
         }
 
-        int checkSerial(string serial)
+        int checkSerial(string portName)
         {
             int count = 0;
             SerialPort serialPort = null;
             try
             {
-                serialPort = new SerialPort(serial);
+                serialPort = new SerialPort(portName);
                 serialPort.WriteTimeout = 50;
                 serialPort.ReadTimeout = 50;
                 serialPort.BaudRate = 115200;      //设置波特率
@@ -156,7 +156,7 @@ namespace MM433固件升级软件
                         temp |= data[7];
                         versionMCU.Text = "V" + temp / 100 + "." + (temp % 100) / 10 + "." + (temp % 100) % 10;
                     }
-                    useSerial = serial;
+                    useSerial = portName;
                     SerialReadTimer.Tick -= (SerialReadTimer_Tick);
                     SerialReadTimer.Tick += (SerialReadTimer_Tick);
                     count = 1;
