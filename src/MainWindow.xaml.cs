@@ -104,12 +104,12 @@ namespace MM433固件升级软件
             try
             {
                 //接收串口数据
-                int n2 = serial.BytesToRead;
+                int byteCount = serial.BytesToRead;
                 serial_read_timer = 0;
                 int i;
-                byte[] ReDatas = new byte[n2];        //创建字符数组
-                serial.Read(ReDatas, 0, n2);   //读取数据
-                for (i = 0; i < n2; i++)
+                byte[] ReDatas = new byte[byteCount];        //创建字符数组
+                serial.Read(ReDatas, 0, byteCount);   //读取数据
+                for (i = 0; i < byteCount; i++)
                 {
                     serial_read_buf[serial_read_num] = ReDatas[i];
                     serial_read_num++;
